@@ -187,9 +187,9 @@ namespace SOLNOTEC.Device.Rako
                 ? (hasPosition ? "Rako shade" : "Rako shade + tilt")
                 : (hasPosition ? "Rako blind + tilt" : "Rako blind");
 
-            // NonEmpty is given the path, then the area, then a two-digit channel label such as
+            // composeName is given the path, then the area, then a two-digit channel label such as
             // 'Channel 07' for channel 7.
-            this.Name = SOLNOTECRako.NonEmpty(path, this.Area, string.Format("Channel {0:d2}", this.Channel));
+            this.Name = SOLNOTECRako.composeName(path, this.Area, string.Format("Channel {0:d2}", this.Channel));
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace SOLNOTEC.Device.Rako
 
             // A positionable blind gets FADE_UP; one without a position runs the open scene
             // instead.
-            this.parent.Command(this.Room, this.Channel, this.hasPosition ? "FADE_UP" : string.Format("SCENE {0}", RakoBlind.cOpenScene));
+            this.parent.sendLevel(this.Room, this.Channel, this.hasPosition ? "FADE_UP" : string.Format("SCENE {0}", RakoBlind.cOpenScene));
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace SOLNOTEC.Device.Rako
 
             // A positionable blind gets FADE_DOWN; one without a position runs the close scene
             // instead.
-            this.parent.Command(this.Room, this.Channel, this.hasPosition ? "FADE_DOWN" : string.Format("SCENE {0}", RakoBlind.cCloseScene));
+            this.parent.sendLevel(this.Room, this.Channel, this.hasPosition ? "FADE_DOWN" : string.Format("SCENE {0}", RakoBlind.cCloseScene));
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace SOLNOTEC.Device.Rako
 
             // A positionable blind gets FADE_STOP; one without a position runs the stop scene
             // instead.
-            this.parent.Command(this.Room, this.Channel, this.hasPosition ? "FADE_STOP" : string.Format("SCENE {0}", RakoBlind.cStopScene));
+            this.parent.sendLevel(this.Room, this.Channel, this.hasPosition ? "FADE_STOP" : string.Format("SCENE {0}", RakoBlind.cStopScene));
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace SOLNOTEC.Device.Rako
             // example, 0.5 gives 128, because Math.Round rounds 127.5 to the even 128.
             int cil = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, value)) * 255);
 
-            this.parent.Command(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
+            this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
         }
     }
 }

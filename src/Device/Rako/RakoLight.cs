@@ -200,9 +200,9 @@ namespace SOLNOTEC.Device.Rako
             this.isDimmable = !isSwitch && this.ChannelType.Equals("PWMrgb", StringComparison.OrdinalIgnoreCase);
             this.Model = this.isDimmable ? "Rako dimmable light" : "Rako switched light";
 
-            // NonEmpty is given the path, then the area, then a two-digit label such as 'Channel
+            // composeName is given the path, then the area, then a two-digit label such as 'Channel
             // 03'.
-            this.Name = SOLNOTECRako.NonEmpty(path, this.Area, string.Format("Channel {0:d2}", this.Channel));
+            this.Name = SOLNOTECRako.composeName(path, this.Area, string.Format("Channel {0:d2}", this.Channel));
 
             // A fresh array on each discovery, so a shorter levels array leaves the remaining
             // scenes at 0 instead of keeping older values. Entries past the sixteenth are ignored,
@@ -345,11 +345,11 @@ namespace SOLNOTEC.Device.Rako
             // other channel gets the clamped level, for example LEVEL 128.
             if (this.isSwitchRoom)
             {
-                this.parent.Command(this.Room, this.Channel, string.Format("SCENE {0}", (cil > 0) ? 1 : 0));
+                this.parent.sendLevel(this.Room, this.Channel, string.Format("SCENE {0}", (cil > 0) ? 1 : 0));
             }
             else
             {
-                this.parent.Command(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
+                this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
             }
         }
     }

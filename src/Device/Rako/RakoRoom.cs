@@ -320,7 +320,7 @@ namespace SOLNOTEC.Device.Rako
             this.pressed = DateTime.UtcNow;
 
             // Sent with channel 0, unlike the per-channel commands of lights and blinds.
-            this.parent.Command(this.Room, 0, string.Format("SCENE {0}", index));
+            this.parent.sendLevel(this.Room, 0, string.Format("SCENE {0}", index));
         }
     }
 }

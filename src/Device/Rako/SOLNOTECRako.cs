@@ -506,13 +506,13 @@ namespace SOLNOTEC.Device.Rako
                     var key      = $"{roomId}.{loadNum}";
 
                     // A room type in either the cover set or the tilt set makes a blind; tilt
-                    // support is passed to ame as a flag.
+                    // support is passed to Discovered as a flag.
                     if (coverClasses.Contains(roomType) || tiltClasses.Contains(roomType))
                     {
                         if (!blinds.TryGetValue(key, out var blind))
                         { blind = new RakoBlind(this, roomId, loadNum); blinds[key] = blind; }
                         blind.onConsole = onConsole; blind.onException = onException;
-                        blind.ame(loadName, roomName, roomType, tiltClasses.Contains(roomType));
+                        blind.Discovered(loadName, roomName, roomType, tiltClasses.Contains(roomType));
                         seenBlindKeys.Add(key);
                     }
                     else
@@ -533,7 +533,7 @@ namespace SOLNOTEC.Device.Rako
                         if (!lights.TryGetValue(key, out var light))
                         { light = new RakoLight(this, roomId, loadNum); lights[key] = light; }
                         light.onConsole = onConsole; light.onException = onException;
-                        light.amp(loadName, roomName, devType, isSwitch, levels);
+                        light.Discovered(loadName, roomName, devType, isSwitch, levels);
                         seenLightKeys.Add(key);
                     }
                 }
@@ -544,17 +544,17 @@ namespace SOLNOTEC.Device.Rako
                     if (!rooms.TryGetValue(kvp.Key, out var scene))
                     { scene = new RakoRoom(this, kvp.Key); rooms[kvp.Key] = scene; }
                     scene.onConsole = onConsole; scene.onException = onException;
-                    scene.anb(kvp.Value[0], kvp.Value[1], kvp.Value[2]);
+                    scene.Discovered(kvp.Value[0], kvp.Value[1], kvp.Value[2]);
                     seenRoomIds.Add(kvp.Key);
                 }
 
                 // Every existing light, blind and room is told whether this pass saw it, so
                 // entries missing from the new listing are still passed false rather than removed.
-                foreach (var kvp in lights) kvp.Value.amq(seenLightKeys.Contains(kvp.Key));
+                foreach (var kvp in lights) kvp.Value.Listed(seenLightKeys.Contains(kvp.Key));
 
-                foreach (var kvp in blinds) kvp.Value.ame(seenBlindKeys.Contains(kvp.Key));
+                foreach (var kvp in blinds) kvp.Value.Listed(seenBlindKeys.Contains(kvp.Key));
 
-                foreach (var kvp in rooms) kvp.Value.anb(seenRoomIds.Contains(kvp.Key));
+                foreach (var kvp in rooms) kvp.Value.Listed(seenRoomIds.Contains(kvp.Key));
             }
 
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(parseConfiguration)} Parsed: mac={Mac} version={HubVersion} scenes={sceneNames.Count} lights={seenLightKeys.Count} blinds={seenBlindKeys.Count} rooms={seenRoomIds.Count} skipped={devCount}");
@@ -605,16 +605,16 @@ namespace SOLNOTEC.Device.Rako
         private void subscribed()
         {
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(subscribed)}");
-            // Each listed device is passed true through fax, fau or faz, and onUpdate fires only
+            // Each listed device is passed true through Available, and onUpdate fires only
             // when that call returns true.
             foreach (var d in listedDevices())
             {
                 var opened = false;
                 switch (d)
                 {
-                    case RakoLight l: opened |= l.fax(true);  break;
-                    case RakoBlind b: opened |= b.fau(true);  break;
-                    case RakoRoom  s: opened |= s.faz(true); break;
+                    case RakoLight l: opened |= l.Available(true);  break;
+                    case RakoBlind b: opened |= b.Available(true);  break;
+                    case RakoRoom  s: opened |= s.Available(true); break;
                 }
 
                 if (opened)
@@ -653,9 +653,9 @@ namespace SOLNOTEC.Device.Rako
                 var closed = false;
                 switch (d)
                 {
-                    case RakoLight l: closed |= l.fax(false); break;
-                    case RakoBlind b: closed |= b.fau(false);  break;
-                    case RakoRoom  s: closed |= s.faz(false); break;
+                    case RakoLight l: closed |= l.Available(false); break;
+                    case RakoBlind b: closed |= b.Available(false);  break;
+                    case RakoRoom  s: closed |= s.Available(false); break;
                 }
                 if (closed)
                     onUpdate?.Invoke(d);
@@ -897,7 +897,7 @@ namespace SOLNOTEC.Device.Rako
             var type    = f[3].ToUpperInvariant();
 
             // A poll reply passes refresh true, so a room-level scene here also reaches the room's
-            // anf.
+            // Pressed.
             if (type == "SET-LEVELS") { applyScene(roomNum, loadNum, parseInt(f[4], -1), true); return; }
 
             if (type != "SET-IMMED") return;
@@ -914,7 +914,7 @@ namespace SOLNOTEC.Device.Rako
             // parseInt.
             if (roomId <= 0 || lightLevel < 0) return;
 
-            // devicesAt returns a copy, so the fax, fav, fau and fat calls and onUpdate run
+            // devicesAt returns a copy, so the Available, Level and Position calls and onUpdate run
             // without holding the lock.
             foreach (var dev in devicesAt(roomId, loadNum))
             {
@@ -924,12 +924,12 @@ namespace SOLNOTEC.Device.Rako
                 switch (dev)
                 {
                     case RakoLight l:
-                        openedLight |= l.fax(true);
-                        lightOk   |= l.fav(lightLevel);
+                        openedLight |= l.Available(true);
+                        lightOk   |= l.Level(lightLevel);
                         break;
                     case RakoBlind b:
-                        openedLight |= b.fau(true);
-                        lightOk   |= b.fat(lightLevel);
+                        openedLight |= b.Available(true);
+                        lightOk   |= b.Position(lightLevel);
                         break;
                 }
                 if (openedLight | lightOk) onUpdate?.Invoke(dev);
@@ -950,14 +950,14 @@ namespace SOLNOTEC.Device.Rako
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(applyScene)} room:{roomId} load:{loadNum} scene:{scene} refresh:{refresh}");
             if (roomId <= 0 || scene < 0) return;
 
-            // faw maps the scene number to a level for each light; a negative result leaves that
+            // SceneValue maps the scene number to a level for each light; a negative result leaves that
             // light untouched.
             foreach (var light in devicesAt(roomId, loadNum).OfType<RakoLight>())
             {
-                var level = light.faw(scene);
+                var level = light.SceneValue(scene);
                 if (level < 0) continue;
-                var opened  = light.fax(true);
-                var changed = light.fav(level);
+                var opened  = light.Available(true);
+                var changed = light.Level(level);
                 if (opened | changed) onUpdate?.Invoke(light);
             }
 
@@ -967,8 +967,8 @@ namespace SOLNOTEC.Device.Rako
                 // 255; any other scene leaves them as they are.
                 var position = scene == 4 ? 0 : scene == 2 ? 255 : -1;
                 if (position < 0) continue;
-                var opened  = blind.fau(true);
-                var changed = blind.fat(position);
+                var opened  = blind.Available(true);
+                var changed = blind.Position(position);
                 if (opened | changed) onUpdate?.Invoke(blind);
             }
 
@@ -982,17 +982,17 @@ namespace SOLNOTEC.Device.Rako
         {
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(updateRoom)} room:{roomId} level:{level} refresh:{refresh}");
             RakoRoom scene;
-            // Only the lookup is locked; fay and anf run outside it.
+            // Only the lookup is locked; Active and Pressed run outside it.
             lock (sync)
                 rooms.TryGetValue(roomId, out scene);
             if (scene == null || !scene.isListed)
                 return;
 
-            // onUpdate fires only when fay returns true, and anf is still called on refresh
-            // whatever fay returned.
-            if (scene.fay(level)) onUpdate?.Invoke(scene);
+            // onUpdate fires only when Active returns true, and Pressed is still called on refresh
+            // whatever Active returned.
+            if (scene.Active(level)) onUpdate?.Invoke(scene);
 
-            if (refresh) scene.anf(level);
+            if (refresh) scene.Pressed(level);
 
         }
 
@@ -1001,8 +1001,8 @@ namespace SOLNOTEC.Device.Rako
         {
             // Load 0 matches every load in the room, and lights come before blinds in the result.
             lock (sync)
-                return ((IEnumerable<SOLNOTECBaseDevice>)lights.Values.Where(d => d.roomId == roomId && (loadNum == 0 || d.loadNum == loadNum)))
-                    .Concat(blinds.Values.Where(d => d.roomId == roomId && (loadNum == 0 || d.loadNum == loadNum)))
+                return ((IEnumerable<SOLNOTECBaseDevice>)lights.Values.Where(d => d.Room == roomId && (loadNum == 0 || d.Channel == loadNum)))
+                    .Concat(blinds.Values.Where(d => d.Room == roomId && (loadNum == 0 || d.Channel == loadNum)))
                     .ToList();
         }
 
