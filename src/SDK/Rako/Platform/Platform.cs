@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 			else
 			{
 				_linkFailed = false;
-				linkInBackground(newLinkKey, () => linkDone());
+				linkInBackground(newLinkKey, () => link(newAddress, port, newLinkKey));
 			}
 		}
 
