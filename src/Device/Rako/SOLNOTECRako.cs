@@ -963,9 +963,9 @@ namespace SOLNOTEC.Device.Rako
 
             foreach (var blind in devicesAt(roomId, loadNum).OfType<RakoBlind>().Where(b => b.isListed))
             {
-                // Blinds react only to scene 4, which gives position 0, and scene 2, which gives
-                // 255; any other scene leaves them as they are.
-                var position = scene == 4 ? 0 : scene == 2 ? 255 : -1;
+                // Blinds react only to the close scene 4, which gives position 255, and the open
+                // scene 2, which gives 0; any other scene leaves them as they are.
+                var position = scene == RakoBlind.cCloseScene ? 255 : scene == RakoBlind.cOpenScene ? 0 : -1;
                 if (position < 0) continue;
                 var opened  = blind.Available(true);
                 var changed = blind.Position(position);
