@@ -48,6 +48,22 @@ public class SupportTests
     }
 
     [Fact]
+    public void AnalogRampStepsToTarget()
+    {
+        using var analog = new SOLNOTECAnalog();
+        var seen = new System.Collections.Concurrent.ConcurrentQueue<ushort>();
+        analog.onAnalog += v => seen.Enqueue(v);
+        analog.Ramp(0);
+        for (int i = 0; i < 50 && seen.Count == 0; i++) System.Threading.Thread.Sleep(100);
+        Assert.Equal(new ushort[] { 0 }, seen);
+        analog.Ramp(10);
+        for (int i = 0; i < 50 && analog.uShortValue != 10; i++) System.Threading.Thread.Sleep(100);
+        System.Threading.Thread.Sleep(300);
+        Assert.Equal(10, analog.uShortValue);
+        Assert.Equal(new ushort[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, seen);
+    }
+
+    [Fact]
     public void SplitCsvKeepsQuotedCommasAndQuotes()
     {
         Assert.Equal(new[] { "a", "b,c", "d\"e" }, SOLNOTECRako.splitCsv("a, \"b,c\" ,\"d\"\"e\""));

@@ -25,6 +25,7 @@ public class FakeHub
 	private readonly object gate = new object();
 	private string mac = "", version = "";
 	private string[] subscription = { "GRPSUBRESP" };
+	private readonly List<string> listing = new List<string>();
 	private TcpListener listener;
 
 	/// <summary>Every command received, in order.</summary>
@@ -39,6 +40,7 @@ public class FakeHub
 			{
 				case "hub": mac = f[1]; version = f[2]; break;
 				case "subscription": subscription = f.Skip(1).ToArray(); break;
+				case "listing": listing.Add(line.Substring(line.IndexOf(',') + 1)); break;
 				case "room": rooms.Add(new Room { id = int.Parse(f[1]), name = f[2], type = f[3], mode = f.Length > 4 ? f[4] : "" }); break;
 				case "load":
 					loads.Add(new Load { room = int.Parse(f[1]), load = int.Parse(f[2]), name = f[3], devType = f[4], levels = f.Skip(5).Select(int.Parse).ToArray() });
@@ -147,6 +149,7 @@ public class FakeHub
 					var r = rooms.FirstOrDefault(x => x.id == l.room);
 					return string.Join(",", new object[] { l.room, r?.name, r?.type, l.load, l.name, l.devType }.Concat(l.levels.Cast<object>()));
 				}));
+				reply.AddRange(listing);
 				reply.Add("GRPCFGEND");
 			}
 			else if (cmd == "GET DIMMERS,ALL")
