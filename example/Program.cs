@@ -4,6 +4,7 @@
  *   <device id> on | off | level <0..1>          light
  *   <device id> open | close | stop | position <0..1>   blind
  *   <device id> press <scene>                     room
+ *   <device id> licence off | on                  the host's licence state for that device
  * Start: dotnet run --project example -- <hostname> [port]
  */
 using System;
@@ -37,6 +38,11 @@ while ((line = Console.ReadLine()) != null)
 	if (words.Length < 2 || !platform.pairedDevices.TryGetValue(words[0], out var paired))
 	{
 		Console.WriteLine("unknown device: " + line);
+		continue;
+	}
+	if (words[1] == "licence" && paired is CPLLCSDKPlatformExtension extension && words.Length > 2 && words[2] is "on" or "off")
+	{
+		extension.onLicenseStateChanged(words[2] == "on");
 		continue;
 	}
 	double value = words.Length > 2 ? double.Parse(words[2], CultureInfo.InvariantCulture) : 0;

@@ -15,10 +15,11 @@ using Xunit;
 public class DriverTests
 {
     // The listing row puts the extended type "keypad" at field 6, which moves the load number to field 4.
+    // The Louvre is fully closed before the driver links, which only the link's poll rows tell it.
     private static readonly string[] hubData =
     {
         "hub,00:11:22:33:44:55,2.4.0", "room,1,Kitchen,Lighting", "load,1,1,Pendant,keypad,255,170,85,0",
-        "room,2,Lounge,Blind", "load,2,1,Curtain,Blind", "room,3,Study,Vertical", "load,3,1,Louvre,Blind",
+        "room,2,Lounge,Blind", "load,2,1,Curtain,Blind", "room,3,Study,Vertical", "load,3,1,Louvre,Blind", "level,3,1,255",
         "listing,1,Kitchen,Lighting,x,3,Spot,keypad,200",
     };
 
@@ -80,6 +81,7 @@ public class DriverTests
     [Fact]
     public void HubEventsAndPollRowsUpdateDevices() => linked((hub, platform) =>
     {
+        waitFor(() => ((SOLNOTECCoverDevice)device(platform, ":3/1")).state == SOLNOTECMoveState.closed);
         Assert.False(device(platform, ":1/1").isOn);
         hub.Push("GRPLEVEVENT,1,1,SET-IMMED,255");
         waitFor(() => device(platform, ":1/1").isOn);
@@ -102,6 +104,14 @@ public class DriverTests
         sent(hub, "SET DEVICE,3,1,LEVEL 76");
         ((CPLLCSDKPairedButtonList)platform.pairedDevices[":1"]).Press(2);
         sent(hub, "SET DEVICE,1,0,SCENE 2");
+        // An expired licence holds the light's commands back; the later one shows the earlier never went.
+        lock (hub.Received) hub.Received.Clear();
+        light.onLicenseStateChanged(false);
+        light.On();
+        light.onLicenseStateChanged(true);
+        light.Off();
+        sent(hub, "SET DEVICE,1,1,LEVEL 0");
+        lock (hub.Received) Assert.DoesNotContain("SET DEVICE,1,1,LEVEL 255", hub.Received);
     });
 
     [Fact]
@@ -154,6 +164,19 @@ public class DriverTests
         Assert.Equal("Scene 1", interlock.Current);
         interlock.setMode("Party");
         Assert.Equal("", interlock.Current);
+        var made = Assert.IsType<SOLNOTEC.SDK.Platform.Paired.Given>(PlatformPair.CreatePairedObject("Given", platform, pairedList.Device, true));
+        Assert.Equal(new object[] { platform, pairedList.Device, true }, made.values);
         Assert.Null(PlatformPair.CreatePairedObject("Nothing", platform, pairedList.Device));
     });
+}
+
+namespace SOLNOTEC.SDK.Platform.Paired
+{
+    /// <summary>A paired type that PlatformPair finds by name; it keeps what it was made with.</summary>
+    public class Given
+    {
+        public readonly object[] values;
+
+        public Given(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing) => values = new object[] { owner, device, testing };
+    }
 }

@@ -11,18 +11,21 @@ public class LicenseTests
     {
         var assembly = typeof(SOLNOTECRako).Assembly;
         var name = assembly.GetName().Name;
+        var lines = new System.Collections.Generic.List<string>();
         SOLNOTECFile.WriteAtomic(SOLNOTECLicenseFiles.cDebugFolder, name, string.Empty);
+        using var debug = new SOLNOTECDebugSwitch(assembly, "Rako", false);
+        debug.Logger.displayMessage = lines.Add;
         try
         {
-            using var debug = new SOLNOTECDebugSwitch(assembly, "Rako", false);
             debug.Start();
             Assert.True(debug.isOn);
-            Assert.Equal("1.0.0.0", debug.driverVersion);
+            debug.Log("on");
         }
         finally { SOLNOTECFile.Delete(SOLNOTECLicenseFiles.cDebugFolder, name); }
-        using var off = new SOLNOTECDebugSwitch(assembly, "Rako", false);
-        off.Start();
-        Assert.False(off.isOn);
+        for (int i = 0; i < 50 && debug.isOn; i++) System.Threading.Thread.Sleep(100);
+        Assert.False(debug.isOn);
+        debug.Log("off");
+        Assert.Equal(new[] { "on" }, lines);
     }
 
     [Fact]

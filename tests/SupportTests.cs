@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Text;
 using SOLNOTEC.Device.Rako;
 using SOLNOTEC.License;
@@ -35,6 +37,10 @@ public class SupportTests
         var enc = SOLNOTECAesEcb.encrypt(key, data);
         Assert.Equal(16, enc.Length);
         Assert.Equal(data, SOLNOTECAesEcb.decrypt(key, enc));
+        // FIPS-197 C.1 twice over: ECB gives the same block twice, under the given key.
+        var block = Convert.FromHexString("00112233445566778899aabbccddeeff");
+        Assert.Equal(Convert.FromHexString("69c4e0d86a7b0430d8cdb78070b4c55a69c4e0d86a7b0430d8cdb78070b4c55a"),
+            SOLNOTECAesEcb.encrypt(Convert.FromHexString("000102030405060708090a0b0c0d0e0f"), block.Concat(block).ToArray(), false));
     }
 
     [Fact]

@@ -273,6 +273,10 @@ namespace SOLNOTEC.License
                 {
                     this.Begin();
                 }
+                else
+                {
+                    this.Logger.Stop();
+                }
             }
 
             // Raised after the lock is released, and only when the state changed.

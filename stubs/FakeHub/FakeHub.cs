@@ -45,6 +45,7 @@ public class FakeHub
 				case "load":
 					loads.Add(new Load { room = int.Parse(f[1]), load = int.Parse(f[2]), name = f[3], devType = f[4], levels = f.Skip(5).Select(int.Parse).ToArray() });
 					break;
+				case "level": loads.Single(l => l.room == int.Parse(f[1]) && l.load == int.Parse(f[2])).level = int.Parse(f[3]); break;
 			}
 		}
 	}

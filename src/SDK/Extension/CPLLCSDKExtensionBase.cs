@@ -83,6 +83,15 @@ namespace SOLNOTEC.SDK.Extension
 
 		protected virtual void onIsLicensed() => isEnabled = true;
 
+		/// <summary>
+		/// Passes a command on to the device only while the extension is enabled (licensed).
+		/// </summary>
+		protected void whenEnabled(Action command)
+		{
+			if (isEnabled)
+				command();
+		}
+
 		protected override ConfigurationItemErrors ApplyConfigurationItems(
 			ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
 		{

@@ -1,6 +1,6 @@
 /*
  * Paired devices the platform adds: a light, a shade and a button list. Each drives its device
- * and reports the device's changes as its own updates.
+ * while enabled (licensed) and reports the device's changes as its own updates.
  */
 namespace SOLNOTEC.SDK.Platform
 {
@@ -22,18 +22,18 @@ namespace SOLNOTEC.SDK.Platform
 			nativeSettings(coverType);
 		}
 
-		public void On() => _light.setOn();
+		public void On() => whenEnabled(_light.setOn);
 
-		public void Off() => _light.setOff();
+		public void Off() => whenEnabled(_light.setOff);
 
 		/// <summary>
 		/// Level as a fraction, 1.0 is full.
 		/// </summary>
-		public void Level(double level)
+		public void Level(double level) => whenEnabled(() =>
 		{
 			_light.I = level;
 			_light.setI();
-		}
+		});
 
 		public override void updateDevice(SOLNOTECBaseDevice device) => onUpdate();
 	}
@@ -53,20 +53,20 @@ namespace SOLNOTEC.SDK.Platform
 			nativeSettings(cover.Category.ToString());
 		}
 
-		public void Open() => _cover.setOpen();
+		public void Open() => whenEnabled(_cover.setOpen);
 
-		public void Close() => _cover.setClose();
+		public void Close() => whenEnabled(_cover.setClose);
 
 		public void Stop()
 		{
-			if (_cover.hasStop)
+			if (isEnabled && _cover.hasStop)
 				_cover.setStop();
 		}
 
 		/// <summary>
 		/// Closed fraction, 1.0 is fully closed.
 		/// </summary>
-		public void Position(double position) => _cover.setPosition(position);
+		public void Position(double position) => whenEnabled(() => _cover.setPosition(position));
 
 		public override void updateDevice(SOLNOTECBaseDevice device) => onUpdate();
 	}
@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.Platform
 
 		public void setItems(List<string[]> items) => _sdk.setItems(items);
 
-		public void Press(int index) => _sdk.List?.press(index);
+		public void Press(int index) => whenEnabled(() => _sdk.List?.press(index));
 
 		public void pressedAtDevice(int number)
 		{
