@@ -94,7 +94,7 @@ namespace SOLNOTEC.Support
 		{
 			onConsole?.Invoke(string.Format("SOLNOTECAes:encryptor - keyLen; {0}", key is null ? 0 : key.Length));
 
-			var aesData = Aes.Create();
+			using var aesData = Aes.Create();
 			aesData.Mode = CipherMode.ECB;
 			aesData.Padding = PaddingMode.None;
 			aesData.Key = key;

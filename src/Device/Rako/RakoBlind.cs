@@ -184,7 +184,7 @@ namespace SOLNOTEC.Device.Rako
             bool shade = this.RoomType.StartsWith("Shade_Room", StringComparison.OrdinalIgnoreCase);
             this.Category = shade ? SOLNOTECCoverCat.shade : SOLNOTECCoverCat.blind;
             this.Model = shade
-                ? (hasPosition ? "Rako shade" : "Rako shade + tilt")
+                ? (hasPosition ? "Rako shade + tilt" : "Rako shade")
                 : (hasPosition ? "Rako blind + tilt" : "Rako blind");
 
             // composeName is given the path, then the area, then a two-digit channel label such as
