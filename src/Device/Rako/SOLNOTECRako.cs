@@ -288,15 +288,15 @@ namespace SOLNOTEC.Device.Rako
         private bool? probeHub(string host, int port, bool allowException)
         {
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(probeHub)} host:{host} port:{port} allowException:{allowException}");
-            // probeConfig collects complete lines from the probe's receive callback; query clears
+            // probeLines collects complete lines from the probe's receive callback; query clears
             // it before each command, so each reply set is judged alone.
-            var probeConfig   = new List<string>();
+            var probeLines    = new List<string>();
             var sb            = new StringBuilder();
             // A separate decoder and builder keep the probe's line assembly apart from rxTail and
             // rxDecoder of the main link.
             var probeDecoder  = Encoding.UTF8.GetDecoder();
 
-            using (var evtW = new AutoResetEvent(false))
+            using (var lineReceived = new AutoResetEvent(false))
             using (var probe = new SOLNOTECTcp { autoReconnect = false })
             {
                 probe.connectTimeout = 5;
@@ -305,16 +305,16 @@ namespace SOLNOTEC.Device.Rako
                 probe.onConsole      = isTesting ? onConsole : null;
                 probe.onException    = allowException ? new Action<string, Exception>((msg, ex) => onException?.Invoke(msg, ex)) : null;
 
-                // Splits received text on CR or LF, drops blank lines and signals evtW once for
-                // each complete line so that query can test its predicate again.
-                void probeRx(byte[] bbuf)
+                // Splits received text on CR or LF, drops blank lines and signals lineReceived once
+                // for each complete line so that query can test its predicate again.
+                void probeRx(byte[] buf)
                 {
-                    onConsole?.Invoke($"{nameof(SOLNOTECRako)}.probe.{nameof(probeRx)} length:{(bbuf == null ? (int?)null : bbuf.Length)}");
-                    if (bbuf == null || bbuf.Length == 0) return;
+                    onConsole?.Invoke($"{nameof(SOLNOTECRako)}.probe.{nameof(probeRx)} length:{buf?.Length}");
+                    if (buf == null || buf.Length == 0) return;
                     // The decoder may hold back trailing bytes of a split UTF-8 character, so only
                     // the first got characters are used.
-                    var chars = new char[probeDecoder.GetCharCount(bbuf, 0, bbuf.Length)];
-                    var got   = probeDecoder.GetChars(bbuf, 0, bbuf.Length, chars, 0);
+                    var chars = new char[probeDecoder.GetCharCount(buf, 0, buf.Length)];
+                    var got   = probeDecoder.GetChars(buf, 0, buf.Length, chars, 0);
                     foreach (var ch in chars.Take(got))
                     {
                         if (ch == '\r' || ch == '\n')
@@ -323,9 +323,9 @@ namespace SOLNOTEC.Device.Rako
                             sb.Clear();
                             if (line.Length == 0) continue;
 
-                            lock (probeConfig)
-                                probeConfig.Add(line);
-                            evtW.Set();
+                            lock (probeLines)
+                                probeLines.Add(line);
+                            lineReceived.Set();
                         }
                         else sb.Append(ch);
                     }
@@ -340,14 +340,14 @@ namespace SOLNOTEC.Device.Rako
                 // does not empty it.
                 List<string> query(string command, Func<List<string>, bool> predicate)
                 {
-                    lock (probeConfig)
-                        probeConfig.Clear();
-                    evtW.Reset();
+                    lock (probeLines)
+                        probeLines.Clear();
+                    lineReceived.Reset();
                     probe.TxAppend(command, "\r");
-                    while (evtW.WaitOne(TimeSpan.FromSeconds(5)))
+                    while (lineReceived.WaitOne(TimeSpan.FromSeconds(5)))
                     {
-                        lock (probeConfig)
-                            if (predicate(probeConfig)) return probeConfig.ToList();
+                        lock (probeLines)
+                            if (predicate(probeLines)) return probeLines.ToList();
                     }
                     return null;
                 }
@@ -443,7 +443,7 @@ namespace SOLNOTEC.Device.Rako
                 }
             }
 
-            return allowException ? (bool?)false : null;
+            return allowException ? false : null;
         }
 
         /// <summary>
@@ -455,26 +455,26 @@ namespace SOLNOTEC.Device.Rako
         private void parseConfiguration(List<string> primaryConfig, List<string> dimConfig)
         {
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(parseConfiguration)} primaryConfig:{primaryConfig.Count} dimConfig:{dimConfig.Count}");
-            // Step 1: name lookup (room id → [name, type, kind])
-            var sceneNames = new Dictionary<int, string[]>();
+            // Name lookup (room id → [name, type, kind])
+            var roomNames = new Dictionary<int, string[]>();
             foreach (var line in primaryConfig)
             {
                 var flds = splitFields(line);
                 // splitFields returns null for GRPCFG lines, which drops the end and error markers
                 // here.
                 if (flds is null || flds.Count < 3) continue;
-                var sceneCode = parseInt(flds[0], -1);
+                var roomCode = parseInt(flds[0], -1);
                 // Only lines whose first field is a positive integer count; the third entry
                 // defaults to "Scene" when the line has just three fields.
-                if (sceneCode > 0)
-                    sceneNames[sceneCode] = new[] { flds[1], flds[2], flds.Count > 3 ? flds[3] : "Scene" };
+                if (roomCode > 0)
+                    roomNames[roomCode] = new[] { flds[1], flds[2], flds.Count > 3 ? flds[3] : "Scene" };
             }
 
-            // Step 2: seed the shared tables, keyed by room id (rooms) or room.load (loads).
+            // Seed the shared tables, keyed by room id (rooms) or room.load (loads).
             var seenLightKeys   = new HashSet<string>();
             var seenBlindKeys   = new HashSet<string>();
             var seenRoomIds     = new HashSet<int>();
-            int devCount        = 0;
+            int skipped         = 0;
 
             lock (sync)
             {
@@ -487,22 +487,22 @@ namespace SOLNOTEC.Device.Rako
                     // one. For example, the fields "12,Kitchen,Lighting,x,3,Pendant,keypad,200"
                     // give offset 4, load 3, name "Pendant", type "keypad", with levels starting
                     // at field 7. Without an extended type at field 6 the load number is field 3.
-                    var scOffset = fields.Count > 6 && extendedTypes.Contains(fields[6]) ? 4 : 3;
-                    if (fields.Count < scOffset + 3) continue;
+                    var loadOffset = fields.Count > 6 && extendedTypes.Contains(fields[6]) ? 4 : 3;
+                    if (fields.Count < loadOffset + 3) continue;
 
                     var roomId  = parseInt(fields[0], -1);                       // room.id
-                    var loadNum = parseInt(fields[scOffset], -1);                // device.load
+                    var loadNum = parseInt(fields[loadOffset], -1);              // device.load
                     if (roomId <= 0 || loadNum <= 0) continue;
 
-                    // The out variable sc stays null when the room id has no configuration entry,
-                    // so the next line falls back to the dimmer line's own type field.
-                    var roomName = sceneNames.TryGetValue(roomId, out var sc) ? sc[0] : fields[1];
-                    var roomType = sc != null ? sc[1] : fields[2];
-                    var loadName = fields[scOffset + 1];
-                    var devType  = fields[scOffset + 2];
+                    // The out variable roomEntry stays null when the room id has no configuration
+                    // entry, so the next line falls back to the dimmer line's own type field.
+                    var roomName = roomNames.TryGetValue(roomId, out var roomEntry) ? roomEntry[0] : fields[1];
+                    var roomType = roomEntry != null ? roomEntry[1] : fields[2];
+                    var loadName = fields[loadOffset + 1];
+                    var devType  = fields[loadOffset + 2];
                     // Up to 16 numbers after the type are taken; a field that is not a number
                     // becomes -1 rather than shifting the rest.
-                    var levels   = fields.Skip(scOffset + 3).Take(16).Select(s => parseInt(s, -1)).ToArray();
+                    var levels   = fields.Skip(loadOffset + 3).Take(16).Select(s => parseInt(s, -1)).ToArray();
                     var key      = $"{roomId}.{loadNum}";
 
                     // A room type in either the cover set or the tilt set makes a blind; tilt
@@ -526,7 +526,7 @@ namespace SOLNOTEC.Device.Rako
                                        || devType.Equals("ethernetswitch", StringComparison.OrdinalIgnoreCase);
 
                         // Skip loads that are neither lights nor switches.
-                        if ((!isLightNode && !isSwitch) || !isLoadType)  { devCount++; continue; }
+                        if ((!isLightNode && !isSwitch) || !isLoadType)  { skipped++; continue; }
 
                         // The key is room and load joined by a dot, for example "12.3", which
                         // keeps loads with the same number in different rooms apart.
@@ -539,12 +539,12 @@ namespace SOLNOTEC.Device.Rako
                 }
 
                 // Configuration entries with a blank name create no room.
-                foreach (var kvp in sceneNames.Where(k => !string.IsNullOrWhiteSpace(k.Value[0])))
+                foreach (var kvp in roomNames.Where(k => !string.IsNullOrWhiteSpace(k.Value[0])))
                 {
-                    if (!rooms.TryGetValue(kvp.Key, out var scene))
-                    { scene = new RakoRoom(this, kvp.Key); rooms[kvp.Key] = scene; }
-                    scene.onConsole = onConsole; scene.onException = onException;
-                    scene.Discovered(kvp.Value[0], kvp.Value[1], kvp.Value[2]);
+                    if (!rooms.TryGetValue(kvp.Key, out var room))
+                    { room = new RakoRoom(this, kvp.Key); rooms[kvp.Key] = room; }
+                    room.onConsole = onConsole; room.onException = onException;
+                    room.Discovered(kvp.Value[0], kvp.Value[1], kvp.Value[2]);
                     seenRoomIds.Add(kvp.Key);
                 }
 
@@ -557,7 +557,7 @@ namespace SOLNOTEC.Device.Rako
                 foreach (var kvp in rooms) kvp.Value.Listed(seenRoomIds.Contains(kvp.Key));
             }
 
-            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(parseConfiguration)} Parsed: mac={Mac} version={HubVersion} scenes={sceneNames.Count} lights={seenLightKeys.Count} blinds={seenBlindKeys.Count} rooms={seenRoomIds.Count} skipped={devCount}");
+            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(parseConfiguration)} Parsed: mac={Mac} version={HubVersion} scenes={roomNames.Count} lights={seenLightKeys.Count} blinds={seenBlindKeys.Count} rooms={seenRoomIds.Count} skipped={skipped}");
         }
 
         // Compose "<Room>-<Location>" by prefixing the room name onto the device-level
@@ -742,7 +742,7 @@ namespace SOLNOTEC.Device.Rako
 
         private void tcpRx(byte[] buf)
         {
-            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(tcpRx)} length:{(buf == null ? (int?)null : buf.Length)}");
+            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(tcpRx)} length:{buf?.Length}");
             if (buf == null || buf.Length == 0) return;
 
             // The decoder returns only the characters that are complete; leftover bytes of a split
@@ -881,10 +881,10 @@ namespace SOLNOTEC.Device.Rako
             // missing or not a number.
             var target = parseInt(f[4], -1);
             var start  = f.Count > 5 ? parseInt(f[5], target) : target;
-            // For "GRPLEVEVENT,4,2,SET-FADE,255,100" there are only six fields, so colour is false
+            // For "GRPLEVEVENT,4,2,SET-FADE,255,100" there are only six fields, so halt is false
             // and level 100 is applied. When field 7 is "HALT", the target 255 is applied instead.
-            var colour = f.Count > 7 && f[7] == "HALT";
-            applyLevel(roomNum, loadNum, colour ? target : start, -1);
+            var halt = f.Count > 7 && f[7] == "HALT";
+            applyLevel(roomNum, loadNum, halt ? target : start, -1);
         }
 
         private void pollEvent(List<string> f)
@@ -906,41 +906,41 @@ namespace SOLNOTEC.Device.Rako
 
         /// <summary>Apply a level change to every light and blind at (roomId,loadNum) and
         ///  fire onUpdate on each that changed. loadNum = 0 matches every load in the room;
-        ///  in that case a non-negative dimStale is passed on to the room.</summary>
-        private void applyLevel(int roomId, int loadNum, int lightLevel, int dimStale)
+        ///  in that case a non-negative roomLevel is passed on to the room.</summary>
+        private void applyLevel(int roomId, int loadNum, int level, int roomLevel)
         {
-            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(applyLevel)} room:{roomId} load:{loadNum} light:{lightLevel} stale:{dimStale}");
+            onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(applyLevel)} room:{roomId} load:{loadNum} light:{level} stale:{roomLevel}");
             // A room id of 0 or less, or a negative level, is ignored, which covers every -1 from
             // parseInt.
-            if (roomId <= 0 || lightLevel < 0) return;
+            if (roomId <= 0 || level < 0) return;
 
             // devicesAt returns a copy, so the Available, Level and Position calls and onUpdate run
             // without holding the lock.
             foreach (var dev in devicesAt(roomId, loadNum))
             {
-                var openedLight = false;
-                var lightOk   = false;
+                var opened = false;
+                var changed = false;
 
                 switch (dev)
                 {
                     case RakoLight l:
-                        openedLight |= l.Available(true);
-                        lightOk   |= l.Level(lightLevel);
+                        opened |= l.Available(true);
+                        changed |= l.Level(level);
                         break;
                     case RakoBlind b:
-                        openedLight |= b.Available(true);
-                        lightOk   |= b.Position(lightLevel);
+                        opened |= b.Available(true);
+                        changed |= b.Position(level);
                         break;
                 }
-                if (openedLight | lightOk) onUpdate?.Invoke(dev);
+                if (opened | changed) onUpdate?.Invoke(dev);
             }
 
-            // The room is only updated for a whole-room change that was given a dimStale of zero
+            // The room is only updated for a whole-room change that was given a roomLevel of zero
             // or more.
-            if (loadNum != 0 || dimStale < 0)
+            if (loadNum != 0 || roomLevel < 0)
                 return;
 
-            updateRoom(roomId, dimStale, false);
+            updateRoom(roomId, roomLevel, false);
         }
 
         /// <summary>Apply a scene to the lights and listed blinds at (roomId,loadNum); for a
@@ -981,18 +981,18 @@ namespace SOLNOTEC.Device.Rako
         private void updateRoom(int roomId, int level, bool refresh)
         {
             onConsole?.Invoke($"{nameof(SOLNOTECRako)}.{nameof(updateRoom)} room:{roomId} level:{level} refresh:{refresh}");
-            RakoRoom scene;
+            RakoRoom room;
             // Only the lookup is locked; Active and Pressed run outside it.
             lock (sync)
-                rooms.TryGetValue(roomId, out scene);
-            if (scene == null || !scene.isListed)
+                rooms.TryGetValue(roomId, out room);
+            if (room == null || !room.isListed)
                 return;
 
             // onUpdate fires only when Active returns true, and Pressed is still called on refresh
             // whatever Active returned.
-            if (scene.Active(level)) onUpdate?.Invoke(scene);
+            if (room.Active(level)) onUpdate?.Invoke(room);
 
-            if (refresh) scene.Pressed(level);
+            if (refresh) room.Pressed(level);
 
         }
 
