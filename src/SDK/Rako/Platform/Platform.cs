@@ -29,11 +29,11 @@ namespace SOLNOTEC.SDK.Rako.Platform
 		/// Counts link attempts; a retry carries the count from its own attempt and is dropped once
 		/// a newer attempt starts.
 		/// </summary>
-		private volatile int _applyCount;
+		private volatile int _linkAttempts;
 		/// <summary>
 		/// Link key of the latest attempt; link compares against it so work for old settings stops.
 		/// </summary>
-		private volatile string _linkedAddress;
+		private volatile string _latestLinkKey;
 
 		public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
 			: base(args, resources, _platformModel, Strings.Rako.Domain, Strings.Rako.Manufacturer)
@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 
 			beginPlatform(false);
 
-			settings.establishIP(string.Empty, 9762);
+			settings.establishIP(string.Empty, SOLNOTECRako.cPort);
 
 			establishSOLNOTEC();
 
@@ -120,32 +120,32 @@ namespace SOLNOTEC.SDK.Rako.Platform
 			int port = (int)settings.getLong(Strings.Rako.MyPort);
 			// A missing or non-positive port falls back to 9762.
 			if (port <= 0)
-				port = 9762;
+				port = SOLNOTECRako.cPort;
 			string newLinkKey = string.Format(Strings.Rako.NewLinkKey, newAddress, port);
 
 			// Incremented before the same-key check, so even a skipped attempt cancels pending
 			// retries.
-			int ordinal = ++_applyCount;
+			int ordinal = ++_linkAttempts;
 			// The same host and port with no earlier failure means the link stands, and nothing is
 			// done.
 			if (newLinkKey == linkedKey && !_linkFailed)
 				return;
-			_linkedAddress = newLinkKey;
+			_latestLinkKey = newLinkKey;
 			linkDone();
 			// An empty hostname leaves the new key recorded and stops before any hub check.
 			if (newAddress == string.Empty)
 				return;
 
-			var fud = _rako.checkHub(newAddress, port);
+			var hubCheck = _rako.checkHub(newAddress, port);
 			onConsole?.Invoke(
-				string.Format("{0}:establishProtocol(HubCheck: {1} {2} {3})", Strings.Rako.Domain, newAddress, port, fud));
+				string.Format("{0}:establishProtocol(HubCheck: {1} {2} {3})", Strings.Rako.Domain, newAddress, port, hubCheck));
 
 			// checkHub yields a nullable bool. False reports the hub as not loaded; null reports
 			// no answer, marks the link failed and schedules a retry; true links in the
 			// background.
-			if (fud != null && !(bool)fud)
+			if (hubCheck == false)
 				noAnswer(Strings.Rako.MyHostname, string.Format(Strings.Rako.HubNotLoaded, newAddress));
-			else if (fud == null)
+			else if (hubCheck == null)
 			{
 				noAnswer(Strings.Rako.MyHostname, string.Format(Strings.Rako.HubAnswerNullTryAgain, newAddress, port));
 				_linkFailed = true;
@@ -162,7 +162,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 		{
 			onConsole?.Invoke(string.Format("{0}:retryLink({1} {2})", Strings.Rako.Domain, address, port));
 
-			if (_disposed || ordinal != _applyCount)
+			if (_disposed || ordinal != _linkAttempts)
 				return;
 			linkInBackground(linkKey, () => link(address, port, linkKey));
 		}
@@ -173,7 +173,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 
 			try
 			{
-				if (_disposed || linkKey != _linkedAddress) // so we don't do anything if user changed settings
+				if (_disposed || linkKey != _latestLinkKey) // so we don't do anything if user changed settings
 					return;
 				bool success = _rako.Link(address, port, isTesting);
 				onConsole?.Invoke(string.Format("{0}:establishProtocol(HubCheck: {1} {2} {3})", Strings.Rako.Domain, address, port, success));
@@ -181,7 +181,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 				// it returns.
 				if (_disposed)
 					return;
-				if (linkKey != _linkedAddress)
+				if (linkKey != _latestLinkKey)
 					return;
 				// On failure, the retry callback reports the interface as not loaded, then
 				// schedules one more report if the settings are still unchanged.
@@ -193,7 +193,7 @@ namespace SOLNOTEC.SDK.Rako.Platform
 						{
 							noAnswer(Strings.Rako.MyHostname, Strings.Rako.InterfaceNotLoaded);
 
-							if (!_disposed && linkKey == _linkedAddress)
+							if (!_disposed && linkKey == _latestLinkKey)
 								linkAgain(() => noAnswer(Strings.Rako.MyHostname, Strings.Rako.InterfaceNotLoaded));
 						}
 					);
@@ -252,13 +252,12 @@ namespace SOLNOTEC.SDK.Rako.Platform
 							this, blind, isTesting, true, blind.hasPosition);
 					break;
 				case RakoRoom room:
-					var paired = 
+					extension =
 						new CPLLCSDKPairedButtonList(this, room, Strings.Rako.DomainButtons, null, null, ShadeIcon.Rakogif, isTesting, items: room.Items())
 							{ Settings = { useSaveState = false, uiTitle = room.Name } };
 					// Room presses go to onRakoRoomPressed, which forwards the button number to
 					// the paired list.
 					room.onPressed = onRakoRoomPressed;
-					extension = paired;
 					break;
 				}
 
