@@ -203,25 +203,25 @@ namespace SOLNOTEC.Device.Rako
 
             // Clamps the level to 0..255 and scales it to a closed fraction. For example, 128
             // gives about 0.502, and 300 is treated as 255, giving 1.0.
-            double cip = Math.Max(0, Math.Min(255, level)) / 255.0;
+            double fraction = Math.Max(0, Math.Min(255, level)) / 255.0;
 
             if (!this.hasPosition)
             {
                 // A plain roller shade reports only whole states
-                cip = (cip > 0) ? 1 : 0;
+                fraction = (fraction > 0) ? 1 : 0;
             }
 
             // A difference below 0.004 of full travel is not reported as a change, while a move
             // from 128 to 130 (about 0.0078) is; any report made while isInitialized is false
             // counts as a change.
-            bool changed = !this.isInitialized || (Math.Abs(cip - this.position) >= 0.004);
+            bool changed = !this.isInitialized || (Math.Abs(fraction - this.position) >= 0.004);
 
-            this.position = cip;
+            this.position = fraction;
             // Within 0.004 of either end the blind reads as fully open or fully closed, and level
             // 128 reads as transitioning. Without a position the fraction is exactly 0 or 1, so
             // the blind never reads as transitioning.
-            this.state = (cip <= 0.004) ? SOLNOTECMoveState.open
-                : (cip >= 0.996) ? SOLNOTECMoveState.closed
+            this.state = (fraction <= 0.004) ? SOLNOTECMoveState.open
+                : (fraction >= 0.996) ? SOLNOTECMoveState.closed
                 : SOLNOTECMoveState.transitioning;
             // isOn mirrors fully closed, so a half-closed blind reads as off.
             this.isOn = (this.state == SOLNOTECMoveState.closed);
@@ -301,9 +301,9 @@ namespace SOLNOTEC.Device.Rako
 
             // Clamps the fraction to 0..1 and scales it to the 0..255 level used by STATUS. For
             // example, 0.5 gives 128, because Math.Round rounds 127.5 to the even 128.
-            int cil = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, value)) * 255);
+            int target = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, value)) * 255);
 
-            this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
+            this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", target));
         }
     }
 }

@@ -226,24 +226,24 @@ namespace SOLNOTEC.Device.Rako
 
             // Clamps the level, then maps it to I. A dimmable light at 128 gets about 0.502; a
             // non-dimmable light gets 1 for any level above 0.
-            int cil = Math.Max(0, Math.Min(255, level));
-            bool cib = (cil > 0);
-            double cip = this.isDimmable ? cil / 255.0 : (cib ? 1 : 0);
+            int clamped = Math.Max(0, Math.Min(255, level));
+            bool on = (clamped > 0);
+            double fraction = this.isDimmable ? clamped / 255.0 : (on ? 1 : 0);
 
             // The 0.002 threshold is below one step (1/255 is about 0.0039), so any level change
             // on a dimmable light counts, as does any change of on state or a report made while
             // isInitialized is false.
-            bool changed = (!this.isInitialized) || (cib != this.isOn) || (Math.Abs(cip - this.I) >= 0.002);
+            bool changed = (!this.isInitialized) || (on != this.isOn) || (Math.Abs(fraction - this.I) >= 0.002);
 
             // Only non-zero levels are remembered, so turning off keeps the previous brightness
             // for setOn.
-            if (cib)
+            if (on)
             {
-                this.lastOn = cil;
+                this.lastOn = clamped;
             }
 
-            this.I = cip;
-            this.isOn = cib;
+            this.I = fraction;
+            this.isOn = on;
 
             this.isInitialized = true;
 
@@ -332,24 +332,24 @@ namespace SOLNOTEC.Device.Rako
             this.onConsole?.Invoke(string.Format("{0} Set({1})", this.Name, value));
 
             // Clamps the level, so -5 is sent as 0 and 400 as 255.
-            int cil = Math.Max(0, Math.Min(255, value));
+            int clamped = Math.Max(0, Math.Min(255, value));
 
             // Records the level before sending, so a later setOn repeats it even if no report has
             // come back.
-            if (cil > 0)
+            if (clamped > 0)
             {
-                this.lastOn = cil;
+                this.lastOn = clamped;
             }
 
             // A switched channel gets SCENE 1 for any positive level and SCENE 0 for zero; any
             // other channel gets the clamped level, for example LEVEL 128.
             if (this.isSwitchRoom)
             {
-                this.parent.sendLevel(this.Room, this.Channel, string.Format("SCENE {0}", (cil > 0) ? 1 : 0));
+                this.parent.sendLevel(this.Room, this.Channel, string.Format("SCENE {0}", (clamped > 0) ? 1 : 0));
             }
             else
             {
-                this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", cil));
+                this.parent.sendLevel(this.Room, this.Channel, string.Format("LEVEL {0}", clamped));
             }
         }
     }
