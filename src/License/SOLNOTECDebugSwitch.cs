@@ -48,7 +48,7 @@ namespace SOLNOTEC.License
         /// <summary>
         /// Last answer from alsoOn; an exception from the host check counts as false.
         /// </summary>
-        private bool alwaysOn;
+        private bool hostAnswer;
         private bool disposed;
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace SOLNOTEC.License
         /// </summary>
         public void Start()
         {
-            string cis = this.assembly.GetName().Name;
+            string assemblyName = this.assembly.GetName().Name;
 
             this.SetDriverVersion(SOLNOTECLicenseFiles.driverVersion(this.assembly));
 
@@ -159,7 +159,7 @@ namespace SOLNOTEC.License
                 this.SetDriverVersion("0.0.0.0");
             }
 
-            this.onConsole?.Invoke("Start() " + cis);
+            this.onConsole?.Invoke("Start() " + assemblyName);
 
             // With atStart true, Changed always finds the state already on and returns early, so
             // this is the only place its banner is printed.
@@ -170,7 +170,7 @@ namespace SOLNOTEC.License
 
             // The first flag uses the assembly name and the second the wild name, both in the
             // debug folder; either one being set turns logging on.
-            this.developerFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDebugFolder, cis);
+            this.developerFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDebugFolder, assemblyName);
             this.debugEnableFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDebugFolder, SOLNOTECLicenseFiles.cWild);
 
             // Both watchers report exceptions and changes through this switch before they start.
@@ -208,12 +208,12 @@ namespace SOLNOTEC.License
                 return;
             }
 
-            bool cia = false;
+            bool answer = false;
 
             try
             {
-                // A null check and a throwing check both leave cia false.
-                cia = this.alsoOn?.Invoke() ?? false;
+                // A null check and a throwing check both leave answer false.
+                answer = this.alsoOn?.Invoke() ?? false;
             }
             catch (Exception e)
             {
@@ -221,12 +221,12 @@ namespace SOLNOTEC.License
             }
 
             // Only a change in the host's answer triggers a recompute.
-            if (cia == this.alwaysOn)
+            if (answer == this.hostAnswer)
             {
                 return;
             }
 
-            this.alwaysOn = cia;
+            this.hostAnswer = answer;
 
             this.Changed();
         }
@@ -252,24 +252,24 @@ namespace SOLNOTEC.License
                 return;
             }
 
-            bool cic;
+            bool on;
 
             lock (this.gate)
             {
                 // On is the OR of all four sources, so clearing one leaves logging on while any
                 // other is still set.
-                cic = this.atStart || this.alwaysOn || (this.developerFlag?.isSet ?? false) || (this.debugEnableFlag?.isSet ?? false);
+                on = this.atStart || this.hostAnswer || (this.developerFlag?.isSet ?? false) || (this.debugEnableFlag?.isSet ?? false);
 
-                if (cic == this.isOn)
+                if (on == this.isOn)
                 {
                     return;
                 }
 
-                CrestronConsole.PrintLine(this.module + " v" + this.driverVersion + " debug logging " + (cic ? "on, located in \\User" : "off"));
+                CrestronConsole.PrintLine(this.module + " v" + this.driverVersion + " debug logging " + (on ? "on, located in \\User" : "off"));
 
-                this.SetOn(cic);
+                this.SetOn(on);
 
-                if (cic)
+                if (on)
                 {
                     this.Begin();
                 }
@@ -280,7 +280,7 @@ namespace SOLNOTEC.License
             }
 
             // Raised after the lock is released, and only when the state changed.
-            this.onChanged?.Invoke(cic);
+            this.onChanged?.Invoke(on);
         }
 
         /// <summary>

@@ -145,11 +145,11 @@ namespace SOLNOTEC.License
 
             // The longer prefix is tried first because the shorter 'Version: - ' also matches
             // inside it.
-            foreach (string cells in new[] { @"SimplSharpPro Version: - ", @"Version: - " })
+            foreach (string prefix in new[] { @"SimplSharpPro Version: - ", @"Version: - " })
             {
                 // Captures from the digits after the prefix to the CRLF at the line end. 'Version:
                 // - 4.3.10 build\r\n' gives group 1 '4.3.10 build', major 4 and minor 3.
-                match = Regex.Match(response ?? string.Empty, Regex.Escape(cells) + @"((\d+)\.(\d+).*)\r\n");
+                match = Regex.Match(response ?? string.Empty, Regex.Escape(prefix) + @"((\d+)\.(\d+).*)\r\n");
 
                 if (match.Success)
                 {
