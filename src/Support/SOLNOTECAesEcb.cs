@@ -94,26 +94,26 @@ namespace SOLNOTEC.Support
 		{
 			onConsole?.Invoke(string.Format("SOLNOTECAes:encryptor - keyLen; {0}", key is null ? 0 : key.Length));
 
-			using var aesData = Aes.Create();
-			aesData.Mode = CipherMode.ECB;
-			aesData.Padding = PaddingMode.None;
-			aesData.Key = key;
+			using var cipher = Aes.Create();
+			cipher.Mode = CipherMode.ECB;
+			cipher.Padding = PaddingMode.None;
+			cipher.Key = key;
 			// The key must be 16, 24 or 32 bytes. Because padding is off, every input passed to
 			// the transform must be a whole number of 16-byte blocks.
-			return aesData.CreateEncryptor();
+			return cipher.CreateEncryptor();
 		}
 
 		private static byte[] aes(byte[] key, byte[] data, int offset, int count, bool encrypt, bool padding)
 		{
 			onConsole?.Invoke(string.Format("SOLNOTECAes:aes - count: {0} - offset: {1} - encrypt: {2} - padding: {3}", count, offset, encrypt, padding));
 
-			using (var myaes = Aes.Create())
+			using (var cipher = Aes.Create())
 			{
-				myaes.Mode = CipherMode.ECB;
+				cipher.Mode = CipherMode.ECB;
 				// Without padding, count must be a multiple of 16 or the transform throws.
-				myaes.Padding = padding ? PaddingMode.PKCS7 : PaddingMode.None;
-				myaes.Key = key;
-				using (var transform = encrypt ? myaes.CreateEncryptor() : myaes.CreateDecryptor())
+				cipher.Padding = padding ? PaddingMode.PKCS7 : PaddingMode.None;
+				cipher.Key = key;
+				using (var transform = encrypt ? cipher.CreateEncryptor() : cipher.CreateDecryptor())
 					return transform.TransformFinalBlock(data, offset, count);
 			}
 		}

@@ -102,7 +102,7 @@ namespace SOLNOTEC.Support
 		public void Stop()
 		{
 			lock (_sync)
-				set();
+				cancel();
 		}
 
 		public void Dispose()
@@ -116,7 +116,7 @@ namespace SOLNOTEC.Support
 			bool reached = false;
 			lock (_sync)
 			{
-				set();
+				cancel();
 				ushort uShortValue = _uShortValue;
 				// An equal target still bumps the generation, so listeners are notified once.
 				if (target == uShortValue)
@@ -127,7 +127,7 @@ namespace SOLNOTEC.Support
 				else
 				{
 					// Spreads the move over about 2000 ms: 0 to 10 gives 200 ms per one-unit step.
-					double interval = AnalogisationFrequency / Math.Abs(target - uShortValue);
+					double interval = RampDuration / Math.Abs(target - uShortValue);
 					int increment = 1;
 
 					// don't want to update more frequent than max rate
@@ -140,13 +140,13 @@ namespace SOLNOTEC.Support
 					}
 
 					bool goUp = target > uShortValue;
-					int myEvent = _event;
+					int myCancelCount = _cancelCount;
 					_timer = new Timer(interval) { AutoReset = true };
 					_timer.Elapsed += (s, e) =>
 					{
 						lock (_sync)
 						{
-							if (myEvent != _event)
+							if (myCancelCount != _cancelCount)
 								return;
 
 							int current = _uShortValue;
@@ -181,7 +181,7 @@ namespace SOLNOTEC.Support
 		#region Helpers
 
 		/// <summary> Analog report frequency. </summary>
-		private const double AnalogisationFrequency = 2000.0;
+		private const double RampDuration = 2000.0;
 		private const double MaxAnalogRate = 150.0;
 
 		/// <summary> Converts a 0-100% into a value from 0-65535. </summary>
@@ -189,17 +189,17 @@ namespace SOLNOTEC.Support
 		{
 			// Values at or below 0 give 0, and at or above 100 give 65535; 50 gives 32900.
 			if (percentage <= 0)
-				return 0;
+				return Crestron0Percent;
 			if (percentage >= 100)
-				return 65535;
-			return (ushort)(percentage * 658);
+				return Crestron100Percent;
+			return (ushort)(percentage * Crestron1Percent);
 		}
 
 		/// <summary> Converts a short 0-65535 (i.e 0-100%) into an int 0-100%. </summary>
 		public static ushort FromCrestron(ushort percentage)
 		{
 			// 65535 maps directly to 100; other values round to nearest, so 32900 gives 50.
-			if (percentage == 65535)
+			if (percentage == Crestron100Percent)
 				return 100;
 			return (ushort)(percentage / 658f + 0.5f);
 		}
@@ -244,12 +244,12 @@ namespace SOLNOTEC.Support
 		{
 			lock (_sync)
 			{
-				set();
+				cancel();
 				// The first step is taken at once; the timer starts only if the limit isn't
 				// reached.
 				if (rampStep(increase))
 				{
-					int myEvent = _event;
+					int myCancelCount = _cancelCount;
 					// Single-shot timer, restarted each step: the first delay is startTimer, later
 					// ones incrementTimer, each at least 1 ms.
 					_timer = new Timer(Math.Max((int)startTimer, 1)) { AutoReset = false };
@@ -257,7 +257,7 @@ namespace SOLNOTEC.Support
 						{
 							lock (_sync)
 							{
-								if (myEvent != _event)
+								if (myCancelCount != _cancelCount)
 									return;
 								if (rampStep(increase))
 								{
@@ -301,13 +301,13 @@ namespace SOLNOTEC.Support
 		}
 
 		/// <summary>Cancels any current tasks without notifying</summary>
-		private void set()
+		private void cancel()
 		{
 			unchecked
 			{
 				// Wraparound is allowed; callbacks only compare for equality with the value they
 				// captured.
-				++_event;
+				++_cancelCount;
 			}
 
 			if (_timer == null)
@@ -375,7 +375,7 @@ namespace SOLNOTEC.Support
 		private Timer _timer;
 
 		/// <summary> Timer cancellation support. </summary> 
-		private int _event;
+		private int _cancelCount;
 		/// <summary>
 		/// Bumped on every value change; compared with _lastNotifyDone to see whether a report is
 		/// due.
