@@ -43,7 +43,7 @@ namespace SOLNOTEC.SDK.Platform
 		private DeviceUxCategory _uxCategory;
 		private bool _hasApplied;
 		/// <summary>
-		/// Called from notApplied with this extension whenever configuration is applied.
+		/// Called from markApplied with this extension whenever configuration is applied.
 		/// </summary>
 		internal Action<CPLLCSDKPlatformExtension> applyDevice;
 		protected internal Func<bool, IPlatformExtension> remake;
@@ -186,13 +186,13 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			// Marks the extension applied and notifies the owner before the base stores the
 			// values.
-			notApplied();
+			markApplied();
 			return base.ApplyConfigurationItems(action, stepId, values);
 		}
 
-		private void notApplied()
+		private void markApplied()
 		{
-			onConsole?.Invoke("CPLLCSDKPlatformExtension:notApplied - " + ControllerId);
+			onConsole?.Invoke("CPLLCSDKPlatformExtension:markApplied - " + ControllerId);
 			setApplied(true);
 			applyDevice?.Invoke(this);
 		}
@@ -212,7 +212,7 @@ namespace SOLNOTEC.SDK.Platform
 			if (stepId == "AdvancedSettings")
 				return null;
 
-			notApplied();
+			markApplied();
 			base.ApplyConfigurationItems(action, stepId, values);
 			// The applied callback runs only when eDict is empty after the base apply.
 			if (eDict.Count == 0)
@@ -334,7 +334,7 @@ namespace SOLNOTEC.SDK.Platform
 		public void setDisplay(string title, string text)
 		{
 			onConsole?.Invoke(
-				_module + "--CPLLCSDKPlatformExtension:SetDisplay -> " + Device?.Name + " - " + title + " = " + text + " - TODO");
+				_module + "--CPLLCSDKPlatformExtension:SetDisplay -> " + Device?.Name + " - " + title + " = " + text);
 
 			// Matches the first line whose title equals title; an unknown title is ignored.
 			var line = _display.FirstOrDefault(l => l[1] == title);
